@@ -73,6 +73,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 		bool FGetPlan;
 		string FMessage = "";
 		string FErrorMessage = "";
+		int FRowsCount;
 
 		const string CONST_TYPE_bigint = @"bigint";
 		const string CONST_TYPE_int = @"int";
@@ -333,7 +334,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 				cmd.CommandText = aSQL;
 				cmd.CommandType = CommandType.Text;
 				cmd.CommandTimeout = 0;
-				cmd.ExecuteNonQuery();
+				FRowsCount = cmd.ExecuteNonQuery();
 			}
 		}
 
@@ -566,7 +567,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 		/// </summary>
 		public int RowsCount
 		{
-			get { throw new Exception("The method or operation is not implemented."); }
+			get { return FRowsCount; }
 		}
 
 		/// <summary>
@@ -582,6 +583,24 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 				{
 					if ((int)row[CONST_COL_COLUMN_ORDINAL] == aCol)
 						return (int)row[CONST_COL_COLUMN_SIZE];
+				}
+				return 0;
+			}
+		}
+
+		/// <summary>
+		/// Get column scale of the specified column
+		/// </summary>
+		/// <param name="aCol">column sequence number.</param>
+		/// <returns>column scale. </returns>
+		public int GetColumnScale(int aCol)
+		{
+			using (DataTable schemaTable = FDataReader.GetSchemaTable())
+			{
+				foreach (DataRow row in schemaTable.Rows)
+				{
+					if ((int)row[CONST_COL_COLUMN_ORDINAL] == aCol)
+						return Convert.ToInt32(row[CONST_COL_NUM_SCALE]);
 				}
 				return 0;
 			}

@@ -985,7 +985,13 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 
         public int QGetColumnScale(int aHandle, int aColumn)
         {
-            throw new System.Exception("The method or operation is not implemented.");
+            int scale = -1;
+            Query aQuery = FindQuery(aHandle);
+            if (aQuery != null)
+            {
+                scale = aQuery.GetColumnScale(aColumn);
+            }
+            return scale;
         }
 
         public string QGetColumnType(int aHandle, int aColumn)
