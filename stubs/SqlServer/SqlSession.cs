@@ -190,7 +190,7 @@ namespace SqlServerStandIn
             Match m;
             if (!Regex.IsMatch(aStatement, @"^set\s", CONST_REGEX) && (Option(CONST_SHOWPLAN_XML) || Option(CONST_SHOWPLAN_ALL)))
             {
-                List<string[]> estimated = Explain(aStatement, aParams);
+                List<string[]> estimated = Explain(Prepare(aStatement), aParams);
                 aWriter.ResultSet(Option(CONST_SHOWPLAN_XML) ? Showplan.Xml(aStatement, estimated, -1) : Showplan.All(aStatement, estimated));
             }
             else if ((m = Regex.Match(aStatement, @"^set\s+rowcount\s+(\d+)$", CONST_REGEX)).Success)
@@ -300,14 +300,14 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// SQLite's EXPLAIN QUERY PLAN of a statement: id, parent and detail of each row.
+        /// SQLite's EXPLAIN QUERY PLAN of a prepared statement: id, parent and detail of each row.
         /// </summary>
-        private List<string[]> Explain(string aStatement, Dictionary<string, object> aParams)
+        private List<string[]> Explain(string aSql, Dictionary<string, object> aParams)
         {
             List<string[]> plan = new List<string[]>();
             lock (FServer.SqlLock)
             {
-                using (SqliteCommand command = Command("EXPLAIN QUERY PLAN " + Prepare(aStatement), aParams))
+                using (SqliteCommand command = Command("EXPLAIN QUERY PLAN " + aSql, aParams))
                 using (SqliteDataReader reader = command.ExecuteReader())
                 {
                     while (reader.Read())
@@ -330,7 +330,7 @@ namespace SqlServerStandIn
             bool select = verb == "select" || verb == "with";
             bool dml = verb == "insert" || verb == "update" || verb == "delete";
             aCommand = select ? TokenWriter.CONST_CMD_SELECT : dml ? TokenWriter.CONST_CMD_DML : (ushort)0;
-            aPlan = (select || dml) && (Option(CONST_STAT_IO) || Option(CONST_STAT_XML)) ? Explain(aStatement, aParams) : null;
+            aPlan = (select || dml) && (Option(CONST_STAT_IO) || Option(CONST_STAT_XML)) ? Explain(sql, aParams) : null;
             long rows = 0;
             lock (FServer.SqlLock)
             {
