@@ -35,10 +35,10 @@ public class TuningTests
         Assert.Contains("<ShowPlanXML", plan);
         Assert.Contains("StatementText=\"select id from t\"", plan);
 
-        messages = RunTime("select a from built", 0, "create table built (a int); insert into built values (5)", false, out succeed, out recNo, out plan);
+        messages = RunTime("select a from #built", 0, "create table #built (a int); insert into #built values (5)", false, out succeed, out recNo, out plan);
         Assert.True(succeed, messages);
         Assert.Equal(1, recNo);
-        Assert.Contains("Table 'built'.", messages);
+        Assert.Contains("Table '#built", messages);
     }
 
     [Fact]

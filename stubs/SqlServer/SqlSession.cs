@@ -146,7 +146,8 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// What SQLite sees: N'…' as '…', and @@VERSION, @@SPID, @@ROWCOUNT as their values.
+        /// What SQLite sees: N'…' as '…', @@VERSION, @@SPID, @@ROWCOUNT as their values,
+        /// and a #table as the table of this session.
         /// </summary>
         private string Prepare(string aStatement)
         {
@@ -164,6 +165,7 @@ namespace SqlServerStandIn
                 {
                     piece = Regex.Replace(piece, @"(?<![\w@#$])N$", "", CONST_REGEX);
                 }
+                piece = Regex.Replace(piece, @"(?<![\w@#$])#(\w+)", "\"#${1}_" + FSpid + "\"");
                 result.Append(Regex.Replace(piece, @"@@(VERSION|SPID|ROWCOUNT)\b", m =>
                 {
                     string name = m.Groups[1].Value.ToUpperInvariant();
@@ -372,7 +374,7 @@ namespace SqlServerStandIn
                 List<string> tables = new List<string>();
                 foreach (string[] step in aPlan)
                 {
-                    Match m = Regex.Match(step[2], @"^(?:SCAN|SEARCH)\s+(\w+)");
+                    Match m = Regex.Match(step[2], @"^(?:SCAN|SEARCH)\s+([\w#]+)");
                     if (m.Success && !step[2].StartsWith("SCAN CONSTANT ROW"))
                     {
                         tables.Add(m.Groups[1].Value);
