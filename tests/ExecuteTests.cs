@@ -45,10 +45,11 @@ public class ExecuteTests
     public void GetDataTypeAndGetColumnInfo_DescribeAStatementsResult()
     {
         bool succeed;
-        string types = FEngine.GetDataType(FQuery, "select c, n, id from t", out succeed);
+        StandIn.Exec(FEngine, FQuery, "create table m (d decimal(10,2))");
+        string types = FEngine.GetDataType(FQuery, "select c, n, id, d from t, m", out succeed);
 
         Assert.True(succeed, types);
-        Assert.Equal("nchar(10)\nnvarchar(MAX)\nint\n", types);
+        Assert.Equal("nchar(10)\nnvarchar(MAX)\nint\ndecimal(10,2)\n", types);
         string info = FEngine.GetColumnInfo(FQuery, "select c, id from t", out succeed);
         Assert.True(succeed, info);
         Assert.Equal("c,nchar,10,255,255,True,False,False\nid,int,4,10,255,True,False,False\n", info);

@@ -34,6 +34,12 @@ public class TuningTests
         Assert.Contains("Table 't'. Scan count 1.", messages);
         Assert.Contains("<ShowPlanXML", plan);
         Assert.Contains("StatementText=\"select id from t\"", plan);
+        // the run's row limit is set back: a later cursor sees the third row
+        FEngine.QOpen(FQuery, "select id from t", "", false, out succeed);
+        FEngine.QNext(FQuery, out succeed);
+        FEngine.QNext(FQuery, out succeed);
+        Assert.False(FEngine.QEOD(FQuery));
+        FEngine.QClose(FQuery, out succeed);
 
         messages = RunTime("select a from #built", 0, "create table #built (a int); insert into #built values (5)", false, out succeed, out recNo, out plan);
         Assert.True(succeed, messages);
@@ -68,6 +74,12 @@ public class TuningTests
         string plan;
         string messages = null;
         bool killed = false;
+        int respTime, elsTime, errCode;
+        // failed runs leave no command for Kill to cancel in place of the running one
+        RunTime("select id from t", 0, "insert into missing values (1)", false, out succeed, out recNo, out plan);
+        Assert.False(succeed);
+        FEngine.CursorRunTime(FQuery, "select x from missing", out succeed, out respTime, out elsTime, out recNo, out errCode);
+        Assert.False(succeed);
         Thread run = new Thread(() => messages = RunTime("waitfor delay '00:00:02'", 0, "", false, out succeed, out recNo, out plan));
         run.Start();
 

@@ -107,16 +107,19 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 		/// </summary>
 		/// <param name="aDataTypeName"></param>
 		/// <param name="aSize"></param>
+		/// <param name="aPrecision">precision of decimal and numeric</param>
+		/// <param name="aScale">scale of decimal and numeric</param>
 		/// <returns></returns>
-		string TypeSizeToStr(string aDataTypeName, int aSize)
+		string TypeSizeToStr(string aDataTypeName, int aSize, short aPrecision, short aScale)
 		{
 			switch (aDataTypeName)
 			{
 				case CONST_TYPE_nchar:
 				case CONST_TYPE_char:
+					return aDataTypeName + "(" + aSize.ToString() + ")";
 				case CONST_TYPE_decimal:
 				case CONST_TYPE_numeric:
-					return aDataTypeName + "(" + aSize.ToString() + ")";
+					return aDataTypeName + "(" + aPrecision.ToString() + "," + aScale.ToString() + ")";
 				case CONST_TYPE_varchar:
 				case CONST_TYPE_nvarchar:
 				case CONST_TYPE_varbinary:
@@ -900,10 +903,16 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
                         {
                             RunTimeSqlCommandList.Add(buildTempTableCmd);
                         }
-                        buildTempTableCmd.ExecuteNonQuery();
-                        lock (RunTimeSqlCommandList)
+                        try
                         {
-                            RunTimeSqlCommandList.Remove(buildTempTableCmd);
+                            buildTempTableCmd.ExecuteNonQuery();
+                        }
+                        finally
+                        {
+                            lock (RunTimeSqlCommandList)
+                            {
+                                RunTimeSqlCommandList.Remove(buildTempTableCmd);
+                            }
                         }
                     }
                 }
@@ -985,6 +994,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 				Connection.InfoMessage -= Connection_InfoMessage;
 				StatisticsIO = false;
 				StatisticsTime = false;
+				RowCount = 0;
 
 				if (FConn.ServerVersion.Major > 8)
 				{
@@ -1057,23 +1067,29 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
                     {
                         RunTimeSqlCommandList.Add(cmd);
                     }
-                    cmd.CommandType = CommandType.Text;
-                    cmd.CommandTimeout = 0;
-                    using (SqlDataReader reader = cmd.ExecuteReader())
+                    try
                     {
-                        if (reader.Read())
+                        cmd.CommandType = CommandType.Text;
+                        cmd.CommandTimeout = 0;
+                        using (SqlDataReader reader = cmd.ExecuteReader())
                         {
-                            aRespTime = reader.GetInt32(0);
-                            aElsTime = reader.GetInt32(1);
-                            aRecNo = reader.GetInt32(2);
-                            aErrCode = reader.GetInt32(3);
-                        }
+                            if (reader.Read())
+                            {
+                                aRespTime = reader.GetInt32(0);
+                                aElsTime = reader.GetInt32(1);
+                                aRecNo = reader.GetInt32(2);
+                                aErrCode = reader.GetInt32(3);
+                            }
 
-                        reader.Close();
+                            reader.Close();
+                        }
                     }
-                    lock (RunTimeSqlCommandList)
+                    finally
                     {
-                        RunTimeSqlCommandList.Remove(cmd);
+                        lock (RunTimeSqlCommandList)
+                        {
+                            RunTimeSqlCommandList.Remove(cmd);
+                        }
                     }
                 }
             }
@@ -1126,7 +1142,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 					{
 						DataTypeName = (string)row[CONST_COL_DATA_TYPE_NAME];
 						Size = (int)row[CONST_COL_COLUMN_SIZE];
-						result += TypeSizeToStr(DataTypeName, Size) + "\n";
+						result += TypeSizeToStr(DataTypeName, Size, (short)row[CONST_COL_NUM_PRECISION], (short)row[CONST_COL_NUM_SCALE]) + "\n";
 					}
 
 					reader.Close();
