@@ -49,7 +49,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 
         private void GetSessionInitialOptions()
         {
-            if (ServerVersion.Major <= 8)
+            if (ServerVersion.Major <= Query.CONST_SQLServer2000MajorVersion)
             {
                 FSessionInitialOptions.Add(ConnectionOptions.QuotedIdentifier, GetDBOptionForSQLServer2000("quoted identifier").ToUpper() == "ON");
                 FSessionInitialOptions.Add(ConnectionOptions.AnsiNulls, GetDBOptionForSQLServer2000("ANSI nulls").ToUpper() == "ON");
@@ -140,7 +140,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
             if (FConnection.State == ConnectionState.Open)
             {
                 string strcmd = "";
-                if (ServerVersion.Major <= 8) // SQL Server 2000
+                if (ServerVersion.Major <= Query.CONST_SQLServer2000MajorVersion) // SQL Server 2000
                 {
                     strcmd = "SETUSER";
                 }

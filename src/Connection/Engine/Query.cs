@@ -123,7 +123,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 				case CONST_TYPE_varchar:
 				case CONST_TYPE_nvarchar:
 				case CONST_TYPE_varbinary:
-					if (FConn.ServerVersion.Major > 8)
+					if (FConn.ServerVersion.Major > CONST_SQLServer2000MajorVersion)
 						return aDataTypeName + "(MAX)";
 					else
 						return aDataTypeName + "(8000)";
@@ -873,7 +873,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
             string result = "";
             aRecNo = 0;
 
-            if (FConn.ServerVersion.Major > 8)
+            if (FConn.ServerVersion.Major > CONST_SQLServer2000MajorVersion)
             {
                 StatisticsXML = true;
             }
@@ -996,7 +996,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 				StatisticsTime = false;
 				RowCount = 0;
 
-				if (FConn.ServerVersion.Major > 8)
+				if (FConn.ServerVersion.Major > CONST_SQLServer2000MajorVersion)
 				{
 					StatisticsXML = false;
 				}
@@ -1017,7 +1017,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 		private string FindActualPlanXML(DataTable aTable)
 		{
 			string result = "";
-			if (FConn.ServerVersion.Major > 8)
+			if (FConn.ServerVersion.Major > CONST_SQLServer2000MajorVersion)
 			{
 				if (aTable.Columns[0].ColumnName == CONST_ActualPlanColumnName_2005OrLater)
 				{
