@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using System.Data.SqlClient ;
-
-using Quest.Tuning.SQLSvr.Connection.Engine;
 
 namespace Quest.Tuning.SQLSvr.Connection.Engine
 {
@@ -9,8 +6,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
     {
         public string [] GetAssemblyList(string strAssembly)
         {
-            List<string> retList = ConnEngine.LoadAssemblyList(strAssembly);
-            return retList.ToArray();
+            return LoadAssemblyList(strAssembly).ToArray();
         }
 
         static List<string> FConnInfoExtendedAssemblies = null;

@@ -492,8 +492,6 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
             aErrCode = 0;
             aRespTime = 0;
             aElsTime = 0;
-            aRecNo=0;
-            aErrCode=0;
             aRecNo = 0;
             Query aQuery = FindQuery(aHandle);
             if (aQuery != null)

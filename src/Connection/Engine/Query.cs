@@ -270,7 +270,6 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 		/// </summary>
 		/// <param name="aConn">the corresponding Connection object</param>		
 		public Query(Connection aConn)
-			: base()
 		{
 
 			FHandle = GenerateQueryUniqueID();
@@ -451,7 +450,7 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 					return sb.Append(BitConverter.ToString((byte[])obj).Replace("-", "")).ToString();
 				}
 				else
-					return Convert.ToString(FDataReader.GetValue(aCol));
+					return Convert.ToString(obj);
 			}
 			else
 				return "";
@@ -791,8 +790,6 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 			int beforeCmdPos = -1;
 			int afterCmdPos = -1;
 
-			string actualMessages = "";
-			
 			//To record the execution times for sp_executesql.
 			int flagCarryCount = 0;
 
@@ -820,11 +817,6 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 				if (beforeCmdPos != -1 && strs[i].IndexOf(flag) >= 0)
 				{
 					flagCarryCount++;
-				}
-
-				if((beforeCmdPos != -1) && (flagCarryCount < 2))
-				{                    
-					actualMessages += strs[i];
 				}
 
 				if((flagCarryCount > 1) && (afterCmdPos == -1))
@@ -1136,13 +1128,9 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 				using (SqlDataReader reader = cmd.ExecuteReader())
 				{
 					DataTable schemaTable= reader.GetSchemaTable();
-					string DataTypeName;
-					int Size;
 					foreach (DataRow row in schemaTable.Rows)
 					{
-						DataTypeName = (string)row[CONST_COL_DATA_TYPE_NAME];
-						Size = (int)row[CONST_COL_COLUMN_SIZE];
-						result += TypeSizeToStr(DataTypeName, Size, (short)row[CONST_COL_NUM_PRECISION], (short)row[CONST_COL_NUM_SCALE]) + "\n";
+						result += TypeSizeToStr((string)row[CONST_COL_DATA_TYPE_NAME], (int)row[CONST_COL_COLUMN_SIZE], (short)row[CONST_COL_NUM_PRECISION], (short)row[CONST_COL_NUM_SCALE]) + "\n";
 					}
 
 					reader.Close();
@@ -1168,31 +1156,29 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 				cmd.CommandTimeout = 0;			
 				using (SqlDataReader reader = cmd.ExecuteReader())
 				{
-					System.Text.StringBuilder tmp = new System.Text.StringBuilder();
 					DataTable schemaTable = reader.GetSchemaTable();
 					foreach (DataRow row in schemaTable.Rows)
 					{
-						tmp.Append((string)row[CONST_COL_NAME]);
-						tmp.Append(",");
-						tmp.Append((string)row[CONST_COL_DATA_TYPE_NAME]);
-						tmp.Append(",");
-						tmp.Append(Convert.ToString((int)row[CONST_COL_COLUMN_SIZE]));
-						tmp.Append(",");
-						tmp.Append(row[CONST_COL_NUM_PRECISION] == null ? "" :
+						strResult.Append((string)row[CONST_COL_NAME]);
+						strResult.Append(",");
+						strResult.Append((string)row[CONST_COL_DATA_TYPE_NAME]);
+						strResult.Append(",");
+						strResult.Append(Convert.ToString((int)row[CONST_COL_COLUMN_SIZE]));
+						strResult.Append(",");
+						strResult.Append(row[CONST_COL_NUM_PRECISION] == null ? "" :
 							Convert.ToString(row[CONST_COL_NUM_PRECISION]));
-						tmp.Append(",");
-						tmp.Append(row[CONST_COL_NUM_SCALE] == null  ? "" :
+						strResult.Append(",");
+						strResult.Append(row[CONST_COL_NUM_SCALE] == null  ? "" :
 							Convert.ToString(row[CONST_COL_NUM_SCALE]));
-						tmp.Append(",");						
-						tmp.Append(Convert.ToString((bool)row[CONST_COL_ALLOWDBNULL]));
-						tmp.Append(",");
-						tmp.Append(Convert.ToString((bool)row[CONST_COL_IS_IDENTITY]));
-						tmp.Append(",");
-						tmp.Append(Convert.ToString((bool)row[CONST_COL_IS_AUTOINCREMENT]));
-						tmp.Append("\n");
+						strResult.Append(",");						
+						strResult.Append(Convert.ToString((bool)row[CONST_COL_ALLOWDBNULL]));
+						strResult.Append(",");
+						strResult.Append(Convert.ToString((bool)row[CONST_COL_IS_IDENTITY]));
+						strResult.Append(",");
+						strResult.Append(Convert.ToString((bool)row[CONST_COL_IS_AUTOINCREMENT]));
+						strResult.Append("\n");
 					}
 					reader.Close();
-					strResult.Append(tmp);
 				}
 			}
 
