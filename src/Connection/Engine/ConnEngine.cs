@@ -56,9 +56,9 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
         {
             lock (FConnList)
             {
-                foreach (Connection alist in FConnList)
+                foreach (Connection connection in FConnList)
                 {
-                    if (alist.Handle == aNewID)
+                    if (connection.Handle == aNewID)
                     {
                         return true;
                     }
@@ -76,9 +76,9 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
         {
             lock (FQuerylist)
             {
-                foreach (Query alist in FQuerylist)
+                foreach (Query query in FQuerylist)
                 {
-                    if (alist.Handle == aNewID)
+                    if (query.Handle == aNewID)
                     {
                         return true;
                     }
@@ -94,17 +94,17 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
         /// <returns></returns>
         private Connection FindConnObj(int aHandle)
         {
-            Connection aOld;
-            aOld = null; 
-            foreach (Connection alist in FConnList)
+            Connection found;
+            found = null; 
+            foreach (Connection connection in FConnList)
             {
-                if (alist.Handle == aHandle)
+                if (connection.Handle == aHandle)
                 {
-                    aOld = alist;
+                    found = connection;
                     break;
                 }
             }
-            return aOld;
+            return found;
         }
 
         /// <summary>
@@ -126,16 +126,16 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
         /// <returns></returns>
         private Query FindQuery(int aHandle)
         {
-            Query aOld = null;
-            foreach (Query alist in FQuerylist)
+            Query found = null;
+            foreach (Query query in FQuerylist)
             {
-                if (alist.Handle == aHandle)
+                if (query.Handle == aHandle)
                 {
-                    aOld = alist;
+                    found = query;
                     break;
                 }
             }
-            return aOld;
+            return found;
         }
 
         /// <summary>
@@ -147,11 +147,11 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
         {
             Connection conn;
             conn = null;
-            foreach (Connection alist in FConnList)
+            foreach (Connection connection in FConnList)
             {
-                if (alist.Handle == aHandle)
+                if (connection.Handle == aHandle)
                 {
-                    conn = alist;
+                    conn = connection;
                     break;
                 }
             }
@@ -248,16 +248,16 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
             exmsg = "";
             try
             {
-                foreach (Connection alist in FConnList)
+                foreach (Connection connection in FConnList)
                 {
-                    if (alist.Handle == aHandle)
+                    if (connection.Handle == aHandle)
                     {
                         lock (FConnList)
                         {
-                            alist.ReSet();
-                            if(alist.ConnInstance != null)
-                                alist.ConnInstance.Close();
-                            FConnList.Remove(alist);
+                            connection.ReSet();
+                            if(connection.ConnInstance != null)
+                                connection.ConnInstance.Close();
+                            FConnList.Remove(connection);
                             break;
                         }
                     }

@@ -733,16 +733,16 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 		{
 			get
 			{
-				using (SqlCommand opencursorcommand = new SqlCommand("select @@rowcount", this.Connection))
+				using (SqlCommand command = new SqlCommand("select @@rowcount", this.Connection))
 				{
-					return (int)opencursorcommand.ExecuteScalar();
+					return (int)command.ExecuteScalar();
 				}
 			}
 			set
 			{
-				using (SqlCommand opencursorcommand = new SqlCommand(string.Format("set rowcount {0}", value), this.Connection))
+				using (SqlCommand command = new SqlCommand(string.Format("set rowcount {0}", value), this.Connection))
 				{
-					opencursorcommand.ExecuteNonQuery();
+					command.ExecuteNonQuery();
 				}
 			}
 		}
@@ -780,8 +780,8 @@ namespace Quest.Tuning.SQLSvr.Connection.Engine
 		{
 			string flag = @"SQL Server Execution Times:";
 			List<string> strs = new List<string>();
-			string[] lineMessages = { "\n" };
-			strs.AddRange(aRunTimeMessage.Split(lineMessages, StringSplitOptions.None));
+			string[] lineSeparators = { "\n" };
+			strs.AddRange(aRunTimeMessage.Split(lineSeparators, StringSplitOptions.None));
 
 
 			List<int> indexs = new List<int>();
